@@ -78,7 +78,7 @@ namespace Reference
         public override string TaskName
         {
             // Ignores the deserialized value, so the name is fixed by the type.
-            get => EnvironmentVariables.ObdeLia; set { }
+            get => EnvironmentVariables.VPDBClean; set { }
         }
 
         public int VersionCount { get; set; } = 10;

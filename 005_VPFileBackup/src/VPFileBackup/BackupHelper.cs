@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VPFileBackup;
-using VPFileBackup.Common;
 
 namespace VPFileBackup
 {
