@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backup.Tests
+{
+    /// <summary>
+    /// One test's host: its own config and backup folders (the backup folder on drive E:), and
+    /// the programs of bin/ started under Wine through stubs/host.sh, as BackupService starts them.
+    /// </summary>
+    public class Host
+    {
+        public static readonly string Root = FindRoot();
+        public static readonly string State = Environment.GetEnvironmentVariable("HOST_STATE") ?? "/tmp/calrinor-host";
+        public readonly string Config, Backup;
+        public string VisData = "";
+        public string WinePath = null;
+
+        static Host()
+        {
+            using (var p = Process.Start("bash", $"{Root}/stubs/host.sh db")) p.WaitForExit();
+        }
+
+        public Host(string name)
+        {
+            Config = Path.Combine(State, "tests", name, "config");
+            Backup = Path.Combine(State, "e", "tests", name);
+            foreach (var dir in new[] { Path.GetDirectoryName(Config), Backup })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(Path.Combine(Config, "BackupServiceConfig_4.4"));
+            Directory.CreateDirectory(Backup);
+        }
+
+        public string ConfigFile(string name) => Path.Combine(Config, "BackupServiceConfig_4.4", name);
+
+        /// <summary>BackupService.json; the settings it leaves out keep their defaults.</summary>
+        public void Settings(string json) => File.WriteAllText(ConfigFile("BackupService.json"), json);
+
+        public string Result(string task) => File.ReadAllText(ConfigFile(task + "Result.json"));
+
+        public (int ExitCode, string Log) Run(string program, string args = "")
+        {
+            string logFile = Path.Combine(Root, "bin", "Logs", program + "_runlog.log");
+            long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+            var info = Start("bash", $"{Root}/stubs/host.sh run {program} {args}");
+            using (var p = Process.Start(info))
+            {
+                p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync();
+                Assert.True(p.WaitForExit(300_000), program + " did not end");
+                using (var log = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    log.Seek(logStart, SeekOrigin.Begin);
+                    return ((sbyte)p.ExitCode, new StreamReader(log).ReadToEnd());
+                }
+            }
+        }
+
+        public ProcessStartInfo Start(string file, string args)
+        {
+            var info = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.Environment["HOST_STATE"] = State;
+            info.Environment["HOST_CONFIG"] = Config;
+            info.Environment["HOST_BACKUP"] = Backup;
+            info.Environment["HOST_VIS_DATA"] = VisData;
+            if (WinePath != null) info.Environment["WINEPATH"] = WinePath;
+            return info;
+        }
+
+        /// <summary>Runs SQL through the mariadb client; returns its tab-separated rows.</summary>
+        public static string Sql(string sql, string database = "tornado_db")
+        {
+            var info = new ProcessStartInfo("mariadb", $"-h127.0.0.1 -P3306 -uroot -N -B {database}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(info))
+            {
+                p.StandardInput.Write(sql);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd(), error = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, error);
+                return output.Trim();
+            }
+        }
+
+        private static string FindRoot()
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Backup.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
