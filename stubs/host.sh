@@ -41,7 +41,7 @@ drive_e() {
 
 machine_env() {
   local config=${HOST_CONFIG:-$STATE/config} backup=${HOST_BACKUP:-$STATE/e/VPTEKCONFIG} vis=${HOST_VIS_DATA:-}
-  mkdir -p "$config" "$backup"
+  [ -n "${HOST_BACKUP:-}" ] || mkdir -p "$backup"
   local reg="$STATE/env.reg"
   {
     printf 'REGEDIT4\n\n[HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Control\\Session Manager\\Environment]\n'

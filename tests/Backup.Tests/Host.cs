@@ -15,7 +15,8 @@ namespace Backup.Tests
     {
         public static readonly string Root = FindRoot();
         public static readonly string State = Environment.GetEnvironmentVariable("HOST_STATE") ?? "/tmp/calrinor-host";
-        public readonly string Config, Backup;
+        public readonly string Config;
+        public string Backup;
         public string VisData = "";
         public string WinePath = null;
 
