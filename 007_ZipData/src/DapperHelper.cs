@@ -368,9 +368,9 @@ namespace ZipData
             {
                 DateTime date = DateTime.Now;
                 string dateNow = date.ToString("yyyyMMdd_HHmmss");
-                // File names have one-second resolution. Two calls within the same second write to
-                // the same file.
-                string sqlPath = Path.Combine(savePath, dateNow + ".sql"); ;
+                // The task id in the name keeps one dump per task, however many are cleared in the
+                // same second.
+                string sqlPath = Path.Combine(savePath, task.Id + "_" + dateNow + ".sql"); ;
 
                 string tblName = this.GetTableName(task.EnRecipe);
 
