@@ -3,7 +3,7 @@
 # and runs all tests (one at a time) against the Windows build under Wine.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-missing=$(for p in wine64 mariadb-server mariadb-client; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+missing=$(for p in wine64 mariadb-server mariadb-client 7zip; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
