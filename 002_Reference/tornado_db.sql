@@ -19,3 +19,10 @@ CREATE TABLE IF NOT EXISTS tbl_inspection_cd_new (id BIGINT PRIMARY KEY, task_id
 CREATE TABLE IF NOT EXISTS tbl_inspection_nogrid (id BIGINT PRIMARY KEY, task_id VARCHAR(64), sid BIGINT);
 CREATE TABLE IF NOT EXISTS tbl_summary (id BIGINT PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS system_info (db_name VARCHAR(64), version VARCHAR(32), extra_info VARCHAR(255));
+
+-- VPFileBackup: the plugin tables it dumps into SettingBackup.
+CREATE TABLE IF NOT EXISTS plugins (id INT PRIMARY KEY, name VARCHAR(255));
+CREATE TABLE IF NOT EXISTS settings (id INT PRIMARY KEY, name VARCHAR(255), value TEXT);
+CREATE TABLE IF NOT EXISTS system_optical_components (id INT PRIMARY KEY, name VARCHAR(255));
+CREATE TABLE IF NOT EXISTS system_modules (id INT PRIMARY KEY, name VARCHAR(255));
+CREATE TABLE IF NOT EXISTS system_modules_relation (id INT PRIMARY KEY, module_id INT, component_id INT);

@@ -59,6 +59,8 @@ namespace VPFileBackup
                 //备份数据库
                 BackupDb(connectionString, sqlAndConfigBkPath, new string[] { "plugins", "settings", "system_optical_components", "system_modules", "system_modules_relation" });
                 BackupConfig(sqlAndConfigBkPath);
+                BackupSetupAndRecipe(ParamType.SETUPS);
+                BackupSetupAndRecipe(ParamType.RECIPES);
                 CleanupOldBackups();
                 LogManager.WriteLog("Backup Complete");
             }
