@@ -6,6 +6,7 @@
 #
 #   stubs/host.sh db                        start MariaDB (if it is not up) and load the schema
 #   stubs/host.sh run PROGRAM [ARGS...]     prepare the host, then run bin/PROGRAM.exe under Wine
+#                                           (HOST_BIN names another build folder)
 #
 # Folders, as Linux paths: HOST_CONFIG (CALRINOR_CONFIG), HOST_BACKUP (CALRINOR_BACKUP) and
 # HOST_VIS_DATA (VIS_DATA, unset when empty). Defaults lie under HOST_STATE, and the backup
@@ -57,6 +58,6 @@ case "${1:-}" in
   run)
     shift; program=$1; shift
     db; drive_e; machine_env
-    exec wine "$ROOT/bin/$program.exe" "$@" ;;
-  *) sed -n '2,13p' "$0"; exit 2 ;;
+    exec wine "${HOST_BIN:-$ROOT/bin}/$program.exe" "$@" ;;
+  *) sed -n '2,14p' "$0"; exit 2 ;;
 esac

@@ -119,10 +119,13 @@ namespace BackupService
             watcher.IncludeSubdirectories = false;
             watcher.Filter = "BackupService.json";
             watcher.EnableRaisingEvents = true;
-            // Only LastWrite changes to BackupService.json in the config directory trigger a
-            // reload, and a single save can raise more than one event.
+            // Only LastWrite changes to BackupService.json in the BackupServiceConfig_4.4 folder,
+            // where DataServiceSetting keeps it, trigger a reload, and a single save can raise
+            // more than one event.
             watcher.NotifyFilter = NotifyFilters.LastWrite;
-            watcher.Path = EnvironmentVariables.CALRINOR_CONFIG_Dir;
+            var configDir = Path.Combine(EnvironmentVariables.CALRINOR_CONFIG_Dir, "BackupServiceConfig_4.4");
+            Directory.CreateDirectory(configDir);
+            watcher.Path = configDir;
 
             watcher.Changed += new FileSystemEventHandler(watch_changed);
             watcher.EndInit();

@@ -19,6 +19,7 @@ namespace Backup.Tests
         public string Backup;
         public string VisData = "";
         public string WinePath = null;
+        public string Bin = null;
 
         static Host()
         {
@@ -44,19 +45,28 @@ namespace Backup.Tests
 
         public (int ExitCode, string Log) Run(string program, string args = "")
         {
-            string logFile = Path.Combine(Root, "bin", "Logs", program + "_runlog.log");
-            long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+            long logStart = LogLength(program);
             var info = Start("bash", $"{Root}/stubs/host.sh run {program} {args}");
             using (var p = Process.Start(info))
             {
                 p.StandardOutput.ReadToEndAsync();
                 p.StandardError.ReadToEndAsync();
                 Assert.True(p.WaitForExit(300_000), program + " did not end");
-                using (var log = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                {
-                    log.Seek(logStart, SeekOrigin.Begin);
-                    return ((sbyte)p.ExitCode, new StreamReader(log).ReadToEnd());
-                }
+                return ((sbyte)p.ExitCode, LogSince(program, logStart));
+            }
+        }
+
+        private static string LogFile(string program) => Path.Combine(Root, "bin", "Logs", program + "_runlog.log");
+
+        public static long LogLength(string program) => File.Exists(LogFile(program)) ? new FileInfo(LogFile(program)).Length : 0;
+
+        /// <summary>What the program logged (in bin/Logs) since the log had the given length.</summary>
+        public static string LogSince(string program, long start)
+        {
+            using (var log = new FileStream(LogFile(program), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                log.Seek(start, SeekOrigin.Begin);
+                return new StreamReader(log).ReadToEnd();
             }
         }
 
@@ -68,13 +78,14 @@ namespace Backup.Tests
             info.Environment["HOST_BACKUP"] = Backup;
             info.Environment["HOST_VIS_DATA"] = VisData;
             if (WinePath != null) info.Environment["WINEPATH"] = WinePath;
+            if (Bin != null) info.Environment["HOST_BIN"] = Bin;
             return info;
         }
 
         /// <summary>Runs SQL through the mariadb client; returns its tab-separated rows.</summary>
-        public static string Sql(string sql, string database = "tornado_db")
+        public static string Sql(string sql, string database = "tornado_db", int port = 3306)
         {
-            var info = new ProcessStartInfo("mariadb", $"-h127.0.0.1 -P3306 -uroot -N -B {database}")
+            var info = new ProcessStartInfo("mariadb", $"-h127.0.0.1 -P{port} -uroot -N -B {database}")
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(info))
             {

@@ -14,7 +14,7 @@ namespace Backup.Tests
         /// A data root two levels deep (E:\name), as FileBackup expects, with SETUPS and,
         /// unless told otherwise, RECIPES.
         /// </summary>
-        private static string DataRoot(string name, bool recipes = true)
+        internal static string DataRoot(string name, bool recipes = true)
         {
             string root = Path.Combine(Host.State, "e", name);
             if (Directory.Exists(root)) Directory.Delete(root, true);
