@@ -36,8 +36,11 @@ db() {
 drive_e() {
   mkdir -p "$STATE/e"
   if ! mountpoint -q "$STATE/e"; then mount -t tmpfs -o size=100g tmpfs "$STATE/e" 2>/dev/null || true; fi
-  [ -e "$WINEPREFIX/dosdevices" ] || wineboot -i >/dev/null 2>&1
-  ln -sfn "$STATE/e" "$WINEPREFIX/dosdevices/e:"
+  if [ "$(readlink "$WINEPREFIX/dosdevices/e:")" != "$STATE/e" ]; then
+    [ -e "$WINEPREFIX/dosdevices" ] || wineboot -i >/dev/null 2>&1
+    wineserver -w # Wine reads its drives when its server starts.
+    ln -sfn "$STATE/e" "$WINEPREFIX/dosdevices/e:"
+  fi
 }
 
 machine_env() {
