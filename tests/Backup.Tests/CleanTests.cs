@@ -37,6 +37,8 @@ namespace Backup.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("目录错误", run.Log);
             Assert.Contains("\"success\":true", host.Result("VPZippClean"));
+            // The default settings it wrote name each task's settings after that task.
+            Assert.Contains("\"VPDBCleanSetting\":{\"TaskName\":\"VPDBClean\"", File.ReadAllText(host.ConfigFile("BackupService.json")));
         }
     }
 
