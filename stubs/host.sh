@@ -4,7 +4,7 @@
 # mapped to a folder with more than 50 GiB free, the mysqldump stand-in on Wine's PATH, and
 # MariaDB on 127.0.0.1:3306 loaded with the schema.
 #
-#   stubs/host.sh db                        start MariaDB (if it is not up) and load the schema
+#   stubs/host.sh prepare                   start MariaDB (if it is not up), load the schema, map E:
 #   stubs/host.sh run PROGRAM [ARGS...]     prepare the host, then run bin/PROGRAM.exe under Wine
 #                                           (HOST_BIN names another build folder)
 #
@@ -57,7 +57,7 @@ machine_env() {
 }
 
 case "${1:-}" in
-  db) db ;;
+  prepare) db; drive_e ;;
   run)
     shift; program=$1; shift
     db; drive_e; machine_env

@@ -23,7 +23,7 @@ namespace Backup.Tests
 
         static Host()
         {
-            using (var p = Process.Start("bash", $"{Root}/stubs/host.sh db")) p.WaitForExit();
+            using (var p = Process.Start("bash", $"{Root}/stubs/host.sh prepare")) p.WaitForExit();
         }
 
         public Host(string name)
