@@ -141,7 +141,7 @@ namespace ZipData
                         dbInfo.Host = CommandArgs.IP;
                         dbInfo.Port = CommandArgs.Port;
                     }
-                    string dumpCmd = $"-u{dbInfo.user} -p{dbInfo.pwd} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={info.Min_Sid} and id<={info.Max_Sid}\" --result-file=\"{sqlPath}\"";
+                    string dumpCmd = $"-u{dbInfo.user} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={info.Min_Sid} and id<={info.Max_Sid}\" --result-file=\"{sqlPath}\"";
                     bool success = ExecuteCommand(dumpCmd, sqlPath);
                     if (!success)
                     {
@@ -265,7 +265,7 @@ namespace ZipData
                 // The task id is placed inside single quotes in the --where text, so it is escaped
                 // first. The id range and task_id match the delete filter below, so the dump holds
                 // the rows that get deleted.
-                string dumpCmd = $"-u{dbInfo.user} -p{dbInfo.pwd} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={task.Min_id} and id<={task.Max_id} and task_id='{EscapeWhereValue(task.Id)}' \" --result-file=\"{sqlPath}\"";
+                string dumpCmd = $"-u{dbInfo.user} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={task.Min_id} and id<={task.Max_id} and task_id='{EscapeWhereValue(task.Id)}' \" --result-file=\"{sqlPath}\"";
                 bool success = ExecuteCommand(dumpCmd, sqlPath);
                 if (!success)
                 {
@@ -383,7 +383,7 @@ namespace ZipData
                 }
                 // No task_id filter, to match the delete below, so the dump covers every row the
                 // delete removes.
-                string dumpCmd = $"-u{dbInfo.user} -p{dbInfo.pwd} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={task.Min_id} and id<={task.Max_id}\" --result-file=\"{sqlPath}\"";
+                string dumpCmd = $"-u{dbInfo.user} -h{dbInfo.Host} -P{dbInfo.Port} {dbInfo.Database} {tblName} --single-transaction --no-create-info --complete-insert --where=\"id>={task.Min_id} and id<={task.Max_id}\" --result-file=\"{sqlPath}\"";
                 bool success = ExecuteCommand(dumpCmd, sqlPath);
                 if (!success)
                 {
@@ -577,17 +577,21 @@ namespace ZipData
                         CreateNoWindow = true 
                     };
                     process.StartInfo = startInfo;
+                    // The password goes to mysqldump through its environment, so it stays out of
+                    // the process list and no space in it can split the arguments.
+                    startInfo.EnvironmentVariables["MYSQL_PWD"] = dbInfo.pwd;
 
                     // Throws if mysqldump cannot be started, for example when it is not on the
                     // PATH. The catch turns that into false.
                     process.Start();
 
+                    // 读取输出和错误流，先于等待，以免管道写满时 mysqldump 阻塞
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    string error = process.StandardError.ReadToEnd();
+
                     // 等待进程完成
                     process.WaitForExit();
-
-                    // 读取输出和错误流
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string output = outputTask.Result;
                     int exitCode = process.ExitCode;
 
                     // 记录命令执行信息

@@ -46,6 +46,7 @@ namespace Backup.Tests
         public void ArchivesOldTasksIntoOneArchiveThatLoadsBack()
         {
             var host = new Host("zipdata");
+            host.Settings("{\"ConnStrProfile\":\"server=127.0.0.1;user id=root;password=two words;database=tornado_db\"}");
             Seed();
             string before = Counts();
 
