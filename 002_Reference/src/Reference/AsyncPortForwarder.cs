@@ -60,8 +60,8 @@ namespace Reference
                         var clientToTarget = ForwardDataAsync(clientStream, targetStream);
                         var targetToClient = ForwardDataAsync(targetStream, clientStream);
 
-                        // Completes only when both directions have seen end of stream, so a
-                        // half-closed peer keeps the connection open.
+                        // Completes when both directions have seen end of stream; each passes its
+                        // end on, so a peer that closes ends the other side too.
                         await Task.WhenAll(clientToTarget, targetToClient);
                     }
 
@@ -85,7 +85,11 @@ namespace Reference
             while (true)
             {
                 int bytesRead = await source.ReadAsync(buffer, 0, buffer.Length);
-                if (bytesRead == 0) break;
+                if (bytesRead == 0)
+                {
+                    destination.Socket.Shutdown(SocketShutdown.Send);
+                    break;
+                }
 
                 await destination.WriteAsync(buffer, 0, bytesRead);
                 // Throttle delay in milliseconds: 1048576 bytes at transSpeed 5 gives 1048576000 /

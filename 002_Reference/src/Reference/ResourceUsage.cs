@@ -13,7 +13,7 @@ namespace Reference
         {
             using (Process currentProcess = Process.GetCurrentProcess())
             {
-                PerformanceCounter cpuCounter = new PerformanceCounter("Process", "% Processor Time", currentProcess.ProcessName, true);
+                using PerformanceCounter cpuCounter = new PerformanceCounter("Process", "% Processor Time", currentProcess.ProcessName, true);
                 long memoryUsed = currentProcess.WorkingSet64;
 
                 // The first NextValue of a performance counter always reads zero, so a second
