@@ -10,7 +10,8 @@
 #
 # Folders, as Linux paths: HOST_CONFIG (CALRINOR_CONFIG), HOST_BACKUP (CALRINOR_BACKUP) and
 # HOST_VIS_DATA (VIS_DATA, unset when empty). Defaults lie under HOST_STATE, and the backup
-# folder lies on drive E:. WINEPATH (default: the mysqldump stand-in) is Wine's PATH.
+# folder lies on drive E: (a folder HOST_STATE/x is drive X: once Wine maps that letter to it).
+# WINEPATH (default: the mysqldump stand-in) is Wine's PATH.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 STATE=${HOST_STATE:-/tmp/calrinor-host}
@@ -19,7 +20,7 @@ export WINEPATH=${WINEPATH-$(sed 's|/|\\|g; s|^|Z:|' <<<"$ROOT/stubs/bin/mysqldu
 SQL="mariadb -h127.0.0.1 -P3306 -uroot"
 mkdir -p "$STATE"
 
-winpath() { sed -E 's|^'"$STATE"'/e(/\|$)|E:/|; s|^/|Z:/|; s|/|\\|g' <<<"$1"; }
+winpath() { sed -E 's|^'"$STATE"'/([a-y])(/\|$)|\U\1\E:/|; s|^/|Z:/|; s|/|\\|g' <<<"$1"; }
 
 db() {
   if ! $SQL -N -e 'select @@old_mode' 2>/dev/null | grep -q NO_NULL_COLLATION_IDS; then

@@ -14,9 +14,9 @@ namespace ObdeLia
             LogManager.InitLog("ObdeLia_runlog", true);
             try
             {
-                // Requires at least 53687091200 bytes free on drive E, which is 50 GiB (50 ×
-                // 1024³).
-                if (!DiskSpaceUtil.GetDriveFreeSpace('E', 53687091200L))
+                // Requires at least 53687091200 bytes free on the backup folder's drive, which is
+                // 50 GiB (50 × 1024³).
+                if (!DiskSpaceUtil.GetDriveFreeSpace(Path.GetPathRoot(EnvironmentVariables.CALRINOR_Backup_Dir)[0], 53687091200L))
                     throw new Exception("Disk " + Path.GetPathRoot(EnvironmentVariables.CALRINOR_Backup_Dir) + " space is not enough");
                 DataServiceSetting dataServiceSetting = DataServiceSetting.GetDataServiceSetting();
                 string connStrProfile = dataServiceSetting.ConnStrProfile;
@@ -57,8 +57,14 @@ namespace ObdeLia
                 // The password goes to mysqldump through its environment rather than its
                 // arguments, so it stays out of the logged argument string.
                 processStartInfo.EnvironmentVariables["MYSQL_PWD"] = DumpPassword;
-                // Blocks until mysqldump exits, so the result is written only after the dump ends.
-                Process.Start(processStartInfo).WaitForExit();
+                // Blocks until mysqldump exits, so the result is written only after the dump ends,
+                // and a failed dump fails the run.
+                using (Process dump = Process.Start(processStartInfo))
+                {
+                    dump.WaitForExit();
+                    if (dump.ExitCode != 0)
+                        throw new Exception("mysqldump exit code " + dump.ExitCode);
+                }
                 LogManager.WriteLog("mysqldump finished");
                 ResultObject.WriteResult("ObdeLia", true, "");
                 Environment.Exit(0);

@@ -42,6 +42,41 @@ namespace Backup.Tests
         }
 
         [Fact]
+        public void BareOptionsMeanNoProxy()
+        {
+            var host = new Host("obdelia-bare");
+
+            var run = host.Run("ObdeLia", "--proxy --ip --port");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("-h\"127.0.0.1\" -P 3306 ", run.Log);
+        }
+
+        [Fact]
+        public void FailedDumpFails()
+        {
+            var host = new Host("obdelia-nodb");
+            host.Settings("{\"ConnStrProfile\":\"server=127.0.0.1;user id=root;password=x;database=no_such_db\"}");
+
+            var run = host.Run("ObdeLia");
+
+            Assert.Equal(-1, run.ExitCode);
+            Assert.Contains("\"success\":false", host.Result("ObdeLia"));
+        }
+
+        [Fact]
+        public void FreeSpaceIsCheckedOnTheBackupDrive()
+        {
+            var host = new Host("obdelia-drive");
+            host.Backup = Host.Drive('d', "1m");
+
+            var run = host.Run("ObdeLia");
+
+            Assert.Equal(-1, run.ExitCode);
+            Assert.Contains("space is not enough", host.Result("ObdeLia"));
+        }
+
+        [Fact]
         public void MissingBackupFolderFails()
         {
             var host = new Host("obdelia-nodir");
