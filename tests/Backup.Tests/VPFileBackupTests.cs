@@ -32,15 +32,8 @@ namespace Backup.Tests
 
         private static string[] Dated(string dir) => Directory.GetDirectories(dir).Select(Path.GetFileName).OrderBy(d => d).ToArray();
 
-        /// <summary>The config backup of the run; its table dumps are awaited, as nothing waits for them.</summary>
-        private static string ConfigBackup(Host host)
-        {
-            string dir = Directory.GetDirectories(Path.Combine(host.Backup, "SettingBackup"), "????-??-??-??-??-??").Max();
-            for (int i = 0; i < 60 && !Tables.All(t => File.Exists(Path.Combine(dir, t + ".sql")) &&
-                                                    File.ReadAllText(Path.Combine(dir, t + ".sql")).Contains("-- Dump completed")); i++)
-                Thread.Sleep(500);
-            return dir;
-        }
+        /// <summary>The config backup of the run.</summary>
+        private static string ConfigBackup(Host host) => Directory.GetDirectories(Path.Combine(host.Backup, "SettingBackup"), "????-??-??-??-??-??").Max();
 
         [Fact]
         public void BacksUpTablesConfigAndChangedFolders()
@@ -104,13 +97,27 @@ namespace Backup.Tests
 
             var run = host.Run("VPFileBackup");
 
-            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(-1, run.ExitCode);
             Assert.Contains("Error during backup process", run.Log);
+            Assert.Contains("\"success\":false", host.Result("VPFileBackup"));
             string config = ConfigBackup(host);
             foreach (var table in Tables) Assert.True(File.Exists(Path.Combine(config, table + ".sql")));
             Assert.True(File.Exists(Path.Combine(config, "BackupServiceConfig_4.4", "BackupService.json")));
             Assert.Single(Dated(Path.Combine(host.Backup, "SettingBackup", "SETUPS", "ModelA")));
             Assert.Single(Dated(Path.Combine(host.Backup, "SettingBackup", "SETUPS", "ModelB")));
+        }
+
+        [Fact]
+        public void FailedDumpFailsTheBackup()
+        {
+            var host = new Host("filebackup-nodb");
+            host.VisData = DataRoot("filebackup-nodb-data");
+            host.Settings("{\"ConnStrProfile\":\"server=127.0.0.1;user id=root;password=x;database=no_such_db\"}");
+
+            var run = host.Run("VPFileBackup");
+
+            Assert.Equal(-1, run.ExitCode);
+            Assert.Contains("\"success\":false", host.Result("VPFileBackup"));
         }
     }
 }

@@ -47,8 +47,7 @@ namespace VPFileBackup
             // backupBasePath.
             CheckEnvPath(sourcePath);
             CheckBackupPath();
-            // Errors are only logged here, so Main still writes a success result after a failed
-            // backup.
+            // Errors are logged here and passed on, so Main writes a failed result.
             try
             {
                 LogManager.WriteLog($"maxFileCount={maxFileCount}");
@@ -67,6 +66,7 @@ namespace VPFileBackup
             catch (Exception ex)
             {
                 LogManager.WriteLog($"{ex}" + "Error during backup process.");
+                throw;
             }
         }
 
@@ -165,13 +165,15 @@ namespace VPFileBackup
             {
                 try
                 {
-                    Process p = new Process();
+                    using Process p = new Process();
                     p.StartInfo.FileName = "mysqldump";
                     p.StartInfo.UseShellExecute = false;//关闭Shell的使用
                     p.StartInfo.RedirectStandardInput = true;//重定向标准输入
                     p.StartInfo.RedirectStandardOutput = true;//重定向标准输出
                     p.StartInfo.RedirectStandardError = true;//重定向错误输出
                     p.StartInfo.CreateNoWindow = true;
+                    // The password goes through the environment, so it stays out of the process list.
+                    p.StartInfo.EnvironmentVariables["MYSQL_PWD"] = "<DB_PASSWORD>";
 
                     foreach (var i in dbNames)
                     {
@@ -179,11 +181,15 @@ namespace VPFileBackup
                         string dataBasePath = Path.Combine(targetDir, $"{i}" + ".sql");
                         //要执行的mysqldump参数
                         //将此工具包放到功能节点备份工具--窗口插件的output目录中
-                        p.StartInfo.Arguments = "--default-character-set=utf8 --lock-table -uroot -p<DB_PASSWORD> -h" + QuoteArgument(connection.DataSource) + " " + QuoteArgument(connection.Database) + " " + QuoteArgument(i) + " --result-file=" + QuoteArgument(dataBasePath);
+                        p.StartInfo.Arguments = "--default-character-set=utf8 --lock-table -uroot -h" + QuoteArgument(connection.DataSource) + " " + QuoteArgument(connection.Database) + " " + QuoteArgument(i) + " --result-file=" + QuoteArgument(dataBasePath);
 
-                        // The same Process object is started once per table, and nothing waits for
-                        // any dump to exit.
+                        // The same Process object is started once per table; each dump is awaited,
+                        // and a failed one fails the backup.
                         p.Start();
+                        string error = p.StandardError.ReadToEnd();
+                        p.WaitForExit();
+                        if (p.ExitCode != 0)
+                            throw new Exception($"mysqldump {i} exit code {p.ExitCode}: {error}");
                     }
 
                     LogManager.WriteLog($"TO Backup Plug-in SQL, SQLFileCount: {dbNames.Count()} ");
@@ -191,6 +197,7 @@ namespace VPFileBackup
                 catch (Exception ex)
                 {
                     LogManager.WriteLog("执行失败！" + ex.Message + "\r\n");
+                    throw;
                 }
             }
         }

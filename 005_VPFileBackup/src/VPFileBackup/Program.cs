@@ -11,9 +11,9 @@ namespace VPFileBackup
             try
             {
 
-                // 53687091200 bytes is 50 GiB. Drive E is checked before logging starts, so this
-                // failure appears only in the result file.
-                if (!DiskSpaceUtil.GetDriveFreeSpace('E', 53687091200))
+                // 53687091200 bytes is 50 GiB. The backup folder's drive is checked before logging
+                // starts, so this failure appears only in the result file.
+                if (!DiskSpaceUtil.GetDriveFreeSpace(Path.GetPathRoot(EnvironmentVariables.CALRINOR_Backup_Dir)[0], 53687091200))
                 {
                     throw new Exception(Path.GetPathRoot(EnvironmentVariables.CALRINOR_Backup_Dir) + "盘符空间不足或异常");
                 }
@@ -35,8 +35,7 @@ namespace VPFileBackup
 
                 BackupHelper backupHelper = new BackupHelper();
                 backupHelper.StartBackup(connectStr, maxcount, sourcePath);
-                // Runs even after an error inside StartBackup, because StartBackup catches and
-                // logs its own exceptions.
+                // Runs only when StartBackup ended without an error; it logs and passes on its own.
                 Reference.ResultObject.WriteResult("VPFileBackup", true, "");
                 // Exit code 0 is success and -1 is failure.
                 Environment.Exit(0);

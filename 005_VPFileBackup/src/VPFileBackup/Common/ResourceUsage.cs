@@ -12,7 +12,7 @@ namespace VPFileBackup.Common
             using (Process currentProcess = Process.GetCurrentProcess())
             {
                 // 创建性能计数器来跟踪CPU使用情况
-                PerformanceCounter cpuCounter = new PerformanceCounter(
+                using PerformanceCounter cpuCounter = new PerformanceCounter(
                     categoryName: "Process",
                     counterName: "% Processor Time",
                     instanceName: currentProcess.ProcessName,
