@@ -10,9 +10,8 @@ namespace VPZippClean
             try
             {
                 LogManager.InitLog("VPZippClean_runlog", true);
-                // Stays 0 when no settings are found. With 0, every date-named folder dated before
-                // now is deleted.
-                int savedays = 0;
+                // Stays at a year, the setting's default, when no settings are found.
+                int savedays = 365;
                 var dataServiceSetting = DataServiceSetting.GetDataServiceSetting();
                 if (dataServiceSetting != null)
                 {
