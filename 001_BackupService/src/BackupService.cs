@@ -328,6 +328,7 @@ namespace BackupService
             // Any earlier instance this service started under the same name is killed before a new
             // one is launched. Processes started outside this service are not tracked.
             CloseProcessByName(processName);
+            RaisedPIDDic.GetValueOrDefault(processName)?.Dispose();
             ProcessStartInfo processStartInfo = new ProcessStartInfo()
             {
                 FileName = FileName,
@@ -359,11 +360,11 @@ namespace BackupService
                     try
                     {
                         p.Kill();
-                        LogManager.WriteLog($"Process {p.ProcessName} (ID: {p.Id}) has been killed.");
+                        LogManager.WriteLog($"Process {processName} (ID: {p.Id}) has been killed.");
                     }
                     catch (Exception ex)
                     {
-                        LogManager.WriteLog($"Unable to kill process {p.ProcessName} (ID: {p.Id}): {ex.Message}", ex);
+                        LogManager.WriteLog($"Unable to kill process {processName} (ID: {p.Id}): {ex.Message}", ex);
                     }
                 }
             }

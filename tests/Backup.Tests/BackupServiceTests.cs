@@ -60,6 +60,13 @@ namespace Backup.Tests
             throw new TimeoutException("the tasks did not run");
         }
 
+        private static bool Sessions(string count)
+        {
+            for (int i = 0; i < 20; i++, Thread.Sleep(500))
+                if (Host.Sql("SELECT COUNT(*) FROM information_schema.processlist WHERE db = 'mysql'", "") == count) return true;
+            return false;
+        }
+
         private static JsonElement Task(JsonElement[] tasks, string name) => tasks.Single(t => t.GetProperty("TaskName").GetString() == name);
 
         private static string[] RunLogs(JsonElement task) => task.GetProperty("RunLogs").EnumerateArray().Select(l => l.GetString()).ToArray();
@@ -80,6 +87,13 @@ namespace Backup.Tests
             {
                 tasks = WaitForRuns(host, t => Ended(t, TaskNames));
                 Assert.Equal("42", Host.Sql("SELECT 42", "", 13306));
+                // A client that ends without a word through the forwarder: its session ends too.
+                using (var client = Process.Start(new ProcessStartInfo("mariadb", "-h127.0.0.1 -P13306 -uroot mysql") { RedirectStandardInput = true }))
+                {
+                    Assert.True(Sessions("1"));
+                    client.Kill();
+                }
+                Assert.True(Sessions("0"));
             }
 
             foreach (var name in TaskNames)
