@@ -7,10 +7,11 @@
 #   stubs/host.sh prepare                   start MariaDB (if it is not up), load the schema, map E:
 #   stubs/host.sh run PROGRAM [ARGS...]     prepare the host, then run bin/PROGRAM.exe under Wine
 #                                           (HOST_BIN names another build folder)
+#   stubs/host.sh drive LETTER SIZE         map drive LETTER: to a tmpfs of SIZE at HOST_STATE/LETTER
 #
 # Folders, as Linux paths: HOST_CONFIG (CALRINOR_CONFIG), HOST_BACKUP (CALRINOR_BACKUP) and
 # HOST_VIS_DATA (VIS_DATA, unset when empty). Defaults lie under HOST_STATE, and the backup
-# folder lies on drive E: (a folder HOST_STATE/x is drive X: once Wine maps that letter to it).
+# folder lies on drive E: (HOST_STATE/e; a mapped HOST_STATE/x is drive X:).
 # WINEPATH (default: the mysqldump stand-in) is Wine's PATH.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
@@ -34,13 +35,13 @@ db() {
   $SQL < "$ROOT/002_Reference/tornado_db.sql"
 }
 
-drive_e() {
-  mkdir -p "$STATE/e"
-  if ! mountpoint -q "$STATE/e"; then mount -t tmpfs -o size=100g tmpfs "$STATE/e" 2>/dev/null || true; fi
-  if [ "$(readlink "$WINEPREFIX/dosdevices/e:")" != "$STATE/e" ]; then
+drive() {
+  mkdir -p "$STATE/$1"
+  if ! mountpoint -q "$STATE/$1"; then mount -t tmpfs -o size="$2" tmpfs "$STATE/$1" 2>/dev/null || true; fi
+  if [ "$(readlink "$WINEPREFIX/dosdevices/$1:")" != "$STATE/$1" ]; then
     [ -e "$WINEPREFIX/dosdevices" ] || wineboot -i >/dev/null 2>&1
     wineserver -w # Wine reads its drives when its server starts.
-    ln -sfn "$STATE/e" "$WINEPREFIX/dosdevices/e:"
+    ln -sfn "$STATE/$1" "$WINEPREFIX/dosdevices/$1:"
   fi
 }
 
@@ -58,10 +59,11 @@ machine_env() {
 }
 
 case "${1:-}" in
-  prepare) db; drive_e ;;
+  prepare) db; drive e 100g ;;
   run)
     shift; program=$1; shift
-    db; drive_e; machine_env
+    db; drive e 100g; machine_env
     exec wine "${HOST_BIN:-$ROOT/bin}/$program.exe" "$@" ;;
-  *) sed -n '2,14p' "$0"; exit 2 ;;
+  drive) drive "$2" "$3" ;;
+  *) sed -n '2,15p' "$0"; exit 2 ;;
 esac

@@ -36,19 +36,11 @@ namespace Backup.Tests
             Directory.CreateDirectory(Backup);
         }
 
-        /// <summary>
-        /// The folder of drive letter: (State/letter), a tmpfs of the given size; Wine reads its
-        /// drives when its server starts.
-        /// </summary>
+        /// <summary>The folder of drive letter: (State/letter), a tmpfs of the given size.</summary>
         public static string Drive(char letter, string size)
         {
-            string dir = Path.Combine(State, letter.ToString());
-            Directory.CreateDirectory(dir);
-            var info = new ProcessStartInfo("bash", new[] { "-c", $"mountpoint -q {dir} || mount -t tmpfs -o size={size} tmpfs {dir}; " +
-                                                                  $"wineserver -w; ln -sfn {dir} $WINEPREFIX/dosdevices/{letter}:" });
-            info.Environment["WINEPREFIX"] = Path.Combine(State, "wine");
-            using (var p = Process.Start(info)) p.WaitForExit();
-            return dir;
+            using (var p = Process.Start("bash", $"{Root}/stubs/host.sh drive {letter} {size}")) p.WaitForExit();
+            return Path.Combine(State, letter.ToString());
         }
 
         public string ConfigFile(string name) => Path.Combine(Config, "BackupServiceConfig_4.4", name);
