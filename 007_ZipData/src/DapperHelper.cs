@@ -179,9 +179,8 @@ namespace ZipData
                                         // 1 to 2500 they are 1–1000, 1001–2000 and 2001–2500. Gaps
                                         // in ids only make a batch delete fewer rows.
                                         long currentEndId = Math.Min(startId + BATCH_SIZE - 1, endId);
-                                        string deleteSqlFormatted = deleteSql;
-                                        LogManager.WriteLog(string.Format("分批删除: {0} (StartId={1}, EndId={2})", deleteSqlFormatted, startId, currentEndId));
-                                        var rowsDeleted = MySqlConn.Execute(deleteSqlFormatted, new { StartId = startId, EndId = currentEndId, MaxId = endId }, transaction);
+                                        LogManager.WriteLog(string.Format("分批删除: {0} (StartId={1}, EndId={2})", deleteSql, startId, currentEndId));
+                                        var rowsDeleted = MySqlConn.Execute(deleteSql, new { StartId = startId, EndId = currentEndId, MaxId = endId }, transaction);
                                         totalRowsDeleted += rowsDeleted;
 
                                         LogManager.WriteLog($"批次完成，处理了{rowsDeleted}条数据。");
@@ -300,9 +299,8 @@ namespace ZipData
                         while (startId <= endId)
                         {
                             long currentEndId = Math.Min(startId + BATCH_SIZE - 1, endId); // 计算此批次的结束ID
-                            string deleteSqlFormatted = deleteSql;
-                            LogManager.WriteLog(string.Format("分批删除: {0} (StartId={1}, EndId={2})", deleteSqlFormatted, startId, currentEndId));
-                            var rowsDeleted = MySqlConn.Execute(deleteSqlFormatted, new { StartId = startId, EndId = currentEndId, MaxId = endId, TaskId = task.Id }, transaction);
+                            LogManager.WriteLog(string.Format("分批删除: {0} (StartId={1}, EndId={2})", deleteSql, startId, currentEndId));
+                            var rowsDeleted = MySqlConn.Execute(deleteSql, new { StartId = startId, EndId = currentEndId, MaxId = endId, TaskId = task.Id }, transaction);
                             totalRowsDeleted += rowsDeleted;
 
                             // 输出当前批次的处理信息
@@ -327,14 +325,14 @@ namespace ZipData
                         LogManager.WriteLog(updateTaskStatus);
                         // The archive marker shares a transaction with the last uncommitted
                         // batches. It commits only after every batch has succeeded.
-                        var rr = MySqlConn.Execute(updateTaskStatus, new { BackupPath = "1", TaskId = task.Id }, transaction);
+                        MySqlConn.Execute(updateTaskStatus, new { BackupPath = "1", TaskId = task.Id }, transaction);
                         transaction.Commit();
                         // Counters and state maps change only after the final commit, so a
                         // rolled-back task is never counted as backed up.
                         Program.ResultMsg.TotalNormalCount += totalRowsDeleted;
                         LogManager.WriteLog("任务" + task.Id + " 备份成功!");
                         if (task.EnRecipe == EnRecipe.D3 || task.EnRecipe == EnRecipe.AI || task.EnRecipe == EnRecipe.DG)
-                            Program.GirdDataState[task] = true;
+                            Program.GridDataState[task] = true;
                         else if (task.EnRecipe == EnRecipe.DB || task.EnRecipe == EnRecipe.NG || task.EnRecipe == EnRecipe.IRIS)
                             Program.NoGridDataState[task] = true;
                         else if (task.EnRecipe == EnRecipe.CD)
@@ -370,7 +368,7 @@ namespace ZipData
                 string dateNow = date.ToString("yyyyMMdd_HHmmss");
                 // The task id in the name keeps one dump per task, however many are cleared in the
                 // same second.
-                string sqlPath = Path.Combine(savePath, task.Id + "_" + dateNow + ".sql"); ;
+                string sqlPath = Path.Combine(savePath, task.Id + "_" + dateNow + ".sql");
 
                 string tblName = this.GetTableName(task.EnRecipe);
 

@@ -18,7 +18,7 @@ namespace ZipData
         /// <summary>
         /// Task -> archived, for the tasks that went through BackupTaskData, by result table.
         /// </summary>
-        public static Dictionary<TaskResultData, bool> GirdDataState = new Dictionary<TaskResultData, bool>();
+        public static Dictionary<TaskResultData, bool> GridDataState = new Dictionary<TaskResultData, bool>();
         public static Dictionary<TaskResultData, bool> NoGridDataState = new Dictionary<TaskResultData, bool>();
         public static Dictionary<TaskResultData, bool> CDDataState = new Dictionary<TaskResultData, bool>();
 
@@ -55,7 +55,7 @@ namespace ZipData
                     helper.BackupTaskData(task, path);
                 }
 
-                foreach (var task in GirdDataState.Concat(NoGridDataState).Concat(CDDataState).Where(t => !t.Value).Select(t => t.Key).ToList())
+                foreach (var task in GridDataState.Concat(NoGridDataState).Concat(CDDataState).Where(t => !t.Value).Select(t => t.Key).ToList())
                 {
                     helper.ClearAbnormalData(task, path);
                 }
@@ -96,7 +96,7 @@ namespace ZipData
                 case EnRecipe.D3:
                 case EnRecipe.AI:
                 case EnRecipe.DG:
-                    return (GirdDataState, AbnormalGridTask);
+                    return (GridDataState, AbnormalGridTask);
                 case EnRecipe.DB:
                 case EnRecipe.NG:
                 case EnRecipe.IRIS:
