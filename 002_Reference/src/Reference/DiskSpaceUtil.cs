@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace Reference
 {
@@ -21,7 +22,7 @@ namespace Reference
                 }
                 string drivePath = $"{driveLetter}:\\";
                 // 检查驱动器是否存在
-                if (System.Linq.Enumerable.All(System.IO.DriveInfo.GetDrives(), d => d.Name != drivePath))
+                if (DriveInfo.GetDrives().All(d => d.Name != drivePath))
                 {
                     LogManager.WriteLog($"驱动器 {driveLetter} 不存在");
                     return false;

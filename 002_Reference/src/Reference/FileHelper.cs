@@ -26,9 +26,7 @@ namespace Reference
             {
                 try
                 {
-                    var oriText = File.ReadAllText(filePath);
-
-                    return oriText;
+                    return File.ReadAllText(filePath);
                 }
                 catch (Exception e)
                 {
@@ -288,15 +286,15 @@ namespace Reference
         {
             //location folder=>datetime folder
 
-            string[] freshFolders = Directory.GetDirectories(Path.Combine(backupBasePath, pType.ToString()));
+            string[] locationFolders = Directory.GetDirectories(Path.Combine(backupBasePath, pType.ToString()));
 
             Dictionary<string, Dictionary<string, DateTime>> result = new Dictionary<string, Dictionary<string, DateTime>>();
 
-            foreach (string freshFolder in freshFolders)
+            foreach (string locationFolder in locationFolders)
             {
-                var levelThreeFolders = GetFolderWithDate(freshFolder);
+                var dateFolders = GetFolderWithDate(locationFolder);
 
-                result.Add(freshFolder, levelThreeFolders);
+                result.Add(locationFolder, dateFolders);
 
                 Thread.Sleep(10);
             }
@@ -394,7 +392,7 @@ namespace Reference
             }
 
             //若備份資料夾內有檔案，比對備份過期間，檔案是否有被保留且未有異動
-            string str = @"\\\d{4}-\d{2}-\d{2} \d{2};\d{2};\d{2}\\";
+            string pattern = @"\\\d{4}-\d{2}-\d{2} \d{2};\d{2};\d{2}\\";
 
             foreach (string file in dir2Files)
             {
@@ -404,9 +402,9 @@ namespace Reference
 
                 // Replaced by one backslash, so "loc\2024-01-31 13;05;00\a.txt" becomes
                 // "loc\a.txt" and can be compared with source paths.
-                string dir2filenotime = Regex.Replace(filenotime, str, @"\");
+                string dir2filenotime = Regex.Replace(filenotime, pattern, @"\");
 
-                Match match = Regex.Match(filenotime, str);
+                Match match = Regex.Match(filenotime, pattern);
 
                 string dir2filewithtime = match.Value;
 
