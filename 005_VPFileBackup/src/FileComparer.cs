@@ -57,7 +57,7 @@ public static class FileComparer
         var pathParts = path.Split(Path.DirectorySeparatorChar);
         // Stays -1 when neither SETUPS nor RECIPES appears, which leads to the ArgumentException
         // below.
-        int secondLevelIndex = -1;
+        int indexOfSETUPSorRECIPES = -1;
 
         // 查找第二级文件夹位置
         for (int i = 0; i < pathParts.Length; i++)
@@ -65,18 +65,18 @@ public static class FileComparer
             if (pathParts[i].Equals("SETUPS", StringComparison.OrdinalIgnoreCase) ||
                 pathParts[i].Equals("RECIPES", StringComparison.OrdinalIgnoreCase))
             {
-                secondLevelIndex = i;
+                indexOfSETUPSorRECIPES = i;
                 break;
             }
         }
 
         // Needs at least two parts after the marker: the first-level folder and something below
         // it. Example: ...\SETUPS\A\f.txt with date D becomes ...\SETUPS\A\D\f.txt.
-        if (secondLevelIndex != -1 && secondLevelIndex + 2 < pathParts.Length)
+        if (indexOfSETUPSorRECIPES != -1 && indexOfSETUPSorRECIPES + 2 < pathParts.Length)
         {
-            return String.Join(Path.DirectorySeparatorChar.ToString(), pathParts, 0, secondLevelIndex + 2)
+            return String.Join(Path.DirectorySeparatorChar.ToString(), pathParts, 0, indexOfSETUPSorRECIPES + 2)
                    + Path.DirectorySeparatorChar + dateString + Path.DirectorySeparatorChar +
-                   String.Join(Path.DirectorySeparatorChar.ToString(), pathParts, secondLevelIndex + 2, pathParts.Length - (secondLevelIndex + 2));
+                   String.Join(Path.DirectorySeparatorChar.ToString(), pathParts, indexOfSETUPSorRECIPES + 2, pathParts.Length - (indexOfSETUPSorRECIPES + 2));
         }
         else
         {

@@ -322,8 +322,8 @@ namespace VPFileBackup
                 var configDirDictionary = FileHelper.GetFolderWithDateForConfig(backupBasePath);
                 // This one has no count guard. Take with a count of zero or less returns an empty
                 // list.
-                var result3 = configDirDictionary.OrderBy(s => s.Value).Take(configDirDictionary.Count - maxBackupFiles).Select(s => s).ToList();
-                pathToDelete.AddRange(result3?.Select(s => s.Key));
+                var result3 = configDirDictionary.OrderBy(s => s.Value).Take(configDirDictionary.Count - maxBackupFiles).ToList();
+                pathToDelete.AddRange(result3.Select(s => s.Key));
 
                 // All targets are collected before any folder is deleted, so deletion does not
                 // disturb the dictionaries being read.
