@@ -43,8 +43,8 @@ namespace VPDBClean
         {
             try
             {
-                string dbBacupPath = EnvironmentVariables.CALRINOR_Backup_Dir;
-                string dbBackupDir = Path.Combine(dbBacupPath, "DBBackup");
+                string backupPath = EnvironmentVariables.CALRINOR_Backup_Dir;
+                string dbBackupDir = Path.Combine(backupPath, "DBBackup");
                 if (!Directory.Exists(dbBackupDir) || !Directory.EnumerateFiles(dbBackupDir).Any())
                     return;
 
